@@ -1,0 +1,1 @@
+<%@ Application Language="C#" Inherits="Umbraco.Core.UmbracoApplicationBase" %>
