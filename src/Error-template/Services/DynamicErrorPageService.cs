@@ -38,7 +38,7 @@ namespace marathon.error.Services
 
                 var subD = Directory.CreateDirectory(directory + domainRootId);
                 directory = subD.FullName;
-                var file = string.Join("\\", new string[] { directory, string.Format("{0}.html", name) });
+                var file = Path.Combine(directory, string.Format("{0}.html", name));
 
                 #region Save HTML File of URL requested via WebClient on separate Thread (running in the background)
                 Thread t = new Thread(() =>
