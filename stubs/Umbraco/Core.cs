@@ -63,8 +63,6 @@ namespace Umbraco.Core
     public static class StringExtensions
     {
         public static bool InvariantEquals(this string text, string other) => string.Equals(text, other, StringComparison.InvariantCultureIgnoreCase);
-
-        public static bool InvariantContains(this string text, string other) => text.IndexOf(other, StringComparison.InvariantCultureIgnoreCase) >= 0;
     }
 }
 

@@ -41,6 +41,7 @@ namespace marathon.error.Services
 
             IList<UmbracoDomainNode> domains = new List<UmbracoDomainNode>();
             DataTable domainsList = GetData();
+            if (domainsList == null) return; //Keep the last map and error pages when the domains can't be read
             var enumRows = domainsList.AsEnumerable();
 
             for (int i = 0; i < storeAllNodes.Length; i++)
@@ -78,6 +79,7 @@ namespace marathon.error.Services
             catch (Exception ex)
             {
                 Umbraco.Core.Logging.LogHelper.Error(typeof(DomainMappingService), "Error retrieving domains for dynamic error pages :: GetData()", ex);
+                return null;
             }
 
             return table;
@@ -90,7 +92,7 @@ namespace marathon.error.Services
             string currentDomain = System.Web.HttpContext.Current.Request.Url.Host.ToLower().Replace("www.", "").Replace("http://", "").Replace("https://", ""); //Ensure we have just the domain with no www. or url schema
             UmbracoDomainNode[] domainMap = GetDomainMap();
 
-            return domainMap.FirstOrDefault(x => x.Domains.Any(y => y.Host.InvariantEquals(currentDomain) || y.Host.Replace("www.", "").InvariantEquals(currentDomain) || y.Host.InvariantContains(currentDomain))) ?? domainMap.First();
+            return domainMap.FirstOrDefault(x => x.Domains.Any(y => y.Host.InvariantEquals(currentDomain) || y.Host.Replace("www.", "").InvariantEquals(currentDomain) || y.Host.Replace("www.", "").Replace("http://", "").Replace("https://", "").Split(':', '/')[0].InvariantEquals(currentDomain))) ?? domainMap.First();
         }
 
         public static void TransferToErrorPage(string path, int statusCode, HttpContext context = null)

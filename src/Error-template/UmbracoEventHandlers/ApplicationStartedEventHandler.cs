@@ -13,8 +13,8 @@ namespace marathon.error.UmbracoEventHandlers
         protected override void ApplicationStarted(UmbracoApplicationBase umbracoApplication, ApplicationContext applicationContext)
         {
             UmbracoHelper helper = new UmbracoHelper(UmbracoContext.Current);
-            ContentService.Published += (IPublishingStrategy sender, PublishEventArgs<IContent> e) => DynamicErrorPageService.ErrorPageHandler(sender, e, helper);
-            ContentService.Published += (IPublishingStrategy sender, PublishEventArgs<IContent> e) => Map_Domains(sender, e, helper);
+            ContentService.Published += (IPublishingStrategy sender, PublishEventArgs<IContent> e) => DynamicErrorPageService.ErrorPageHandler(sender, e, new UmbracoHelper(UmbracoContext.Current));
+            ContentService.Published += (IPublishingStrategy sender, PublishEventArgs<IContent> e) => Map_Domains(sender, e, new UmbracoHelper(UmbracoContext.Current));
 
             Init(helper);
         }
