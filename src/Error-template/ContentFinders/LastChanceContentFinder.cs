@@ -23,7 +23,7 @@ namespace marathon.error.ContentFinders
                 //Make sure we have a domain
                 if (currentDomain != null && currentDomain.RootContentId != null)
                 {
-                    var thisDomainBaseNode = contentRequest.RoutingContext.UmbracoContext.ContentCache.GetById(currentDomain.RootContentId.HasValue ? currentDomain.RootContentId.GetValueOrDefault() : 0);
+                    var thisDomainBaseNode = contentRequest.RoutingContext.UmbracoContext.ContentCache.GetById(currentDomain.RootContentId ?? 0);
 
                     if (thisDomainBaseNode != null)
                     {
