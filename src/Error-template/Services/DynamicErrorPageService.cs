@@ -6,7 +6,6 @@ using Umbraco.Core.Logging;
 using Umbraco.Core.Publishing;
 using Umbraco.Core.Events;
 using Umbraco.Core.Models;
-using Umbraco.Core.Models.EntityBase;
 using Umbraco.Web;
 using System.Text;
 using System.Web;
@@ -29,12 +28,12 @@ namespace marathon.error.Services
 
                 //Format URL for accessing custom generated page
                 string url = umbracoHelper.NiceUrlWithDomain(errorPage.Id).Replace("localhost", currentDomain);
-                var name = ((IUmbracoEntity)errorPage).Name;
+                var name = errorPage.Name;
 
                 //Retrieve dictionary map of Structured Domains / Errors sub-directory must match (StructureID)
                 UmbracoDomainNode[] allDomains = DomainMappingService.GetDomainMap();
                 var directory = DomainMappingService._errorPageDirectory;
-                string domainRootId = ((IUmbracoEntity)errorPage).Path.Split(',')[1];
+                string domainRootId = errorPage.Path.Split(',')[1];
 
                 var subD = Directory.CreateDirectory(directory + domainRootId);
                 directory = subD.FullName;
