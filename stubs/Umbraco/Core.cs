@@ -121,8 +121,11 @@ namespace Umbraco.Core.Models
         object Value { get; }
     }
 
-    public interface IContent : EntityBase.IUmbracoEntity
+    public interface IContent
     {
+        int Id { get; }
+        string Name { get; }
+        string Path { get; }
         IContentType ContentType { get; }
     }
 
@@ -140,16 +143,6 @@ namespace Umbraco.Core.Models
     {
         public string DomainName { get; set; }
         public int? RootContentId { get; set; }
-    }
-}
-
-namespace Umbraco.Core.Models.EntityBase
-{
-    public interface IUmbracoEntity
-    {
-        int Id { get; }
-        string Name { get; }
-        string Path { get; }
     }
 }
 
